@@ -64,7 +64,7 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
                     return;
                 }
             }
-            else if (station.StreamType == StreamType.ShoutcastV1)
+            else if (station.StreamType == StreamType.Shoutcast1)
             {
                 _logger?.LogInformation("[{Station}] SHOUTcast v1 two-step handshake: sending password...", station.Name);
                 await SendAuthLineAsync(net, station, conn, _cts.Token);
@@ -260,12 +260,12 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
 
         var sb = new StringBuilder();
 
-        if (station.StreamType == StreamType.ShoutcastV2)
+        if (station.StreamType == StreamType.Shoutcast2)
         {
             sb.AppendLine($"SOURCE {conn.Password} /{mount}");
             _logger?.LogDebug("[{Station}] Auth line: SOURCE **** /{Mount}", station.Name, mount);
         }
-        else if (station.StreamType == StreamType.ShoutcastV1)
+        else if (station.StreamType == StreamType.Shoutcast1)
         {
             sb.AppendLine(conn.Password);
             _logger?.LogDebug("[{Station}] Auth line: <password> (SHOUTcast v1)", station.Name);
@@ -306,7 +306,7 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
 
         // SHOUTcast v1 also receives the icy-* versions of the station fields, in addition to the
         // ice-* ones.
-        if (station.StreamType == StreamType.ShoutcastV1)
+        if (station.StreamType == StreamType.Shoutcast1)
         {
             sb.AppendLine("icy-name: " + station.Name);
             sb.AppendLine("icy-genre: " + (station.Genre ?? "Various"));

@@ -216,15 +216,15 @@ public sealed class StreamingService : IDisposable
      */
     private void OnStreamerStatus(object? sender, StreamingStatus status)
     {
-        // Idle only counts as a drop once a connection has been seen, so the Idle state before the
-        // first connect does not start a reconnect.
+        // Disconnected only counts as a drop once a connection has been seen, so the Disconnected
+        // state before the first connect does not start a reconnect.
         if (status.State == StreamerState.Connected) _wasConnected = true;
         StatusChanged?.Invoke(this, status);
 
         if (_running && AutoReconnect && _station?.Connection is not null)
         {
             bool dropped = status.State == StreamerState.Error ||
-                (status.State == StreamerState.Idle && _wasConnected);
+                (status.State == StreamerState.Disconnected && _wasConnected);
             if (dropped)
             {
                 // Started without awaiting so the event handler returns at once; the loop reports

@@ -1,14 +1,5 @@
 namespace VelraNo.Core.Models;
 
-public enum EncoderPluginType
-{
-    Mp3Normal,
-    Aac,
-    OggVorbis,
-    Wma,
-    LegacyMp3Acm,
-}
-
 public static class EncoderPluginTypeExtensions
 {
     /// <summary>

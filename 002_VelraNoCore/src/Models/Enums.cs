@@ -18,6 +18,26 @@ public enum AudioCodec
     Wav = 6,
 }
 
+public static class AudioCodecExtensions
+{
+    /// <summary>
+    /// Content-Type sent to the server for each codec; every current enum member has an entry here.
+    /// </summary>
+    private static readonly Dictionary<AudioCodec, string> ContentTypes = new()
+    {
+        [AudioCodec.Mp3]     = "audio/mpeg",
+        [AudioCodec.Aac]     = "audio/aac",
+        [AudioCodec.AacPlus] = "audio/aacp",
+        [AudioCodec.Ogg]     = "application/ogg",
+        [AudioCodec.Opus]    = "audio/ogg",
+        [AudioCodec.Flac]    = "audio/flac",
+        [AudioCodec.Wav]     = "audio/wav",
+    };
+
+    public static string ToIcecastContentType(this AudioCodec codec) =>
+        ContentTypes.GetValueOrDefault(codec, "audio/mpeg");
+}
+
 /// <summary>
 /// Detected media format of a local file.
 /// </summary>
@@ -45,6 +65,7 @@ public enum ChannelMode
     /// </summary>
     Stereo = 0,
     Mono   = 1,
+    Joint  = 2,
 }
 
 /// <summary>

@@ -39,7 +39,7 @@ public sealed record TrackMetadata
     public string? LastPlayedBy { get; set; }
 
     // === DJ Workflow ===
-    public QueueStatus QueueStatus { get; set; } = QueueStatus.Ready;
+    public QueueStatus QueueStatus { get; set; } = QueueStatus.None;
     public double? ReplayGain { get; set; }
     public TimeSpan? CueIn { get; set; }
     public TimeSpan? CueOut { get; set; }

@@ -13,7 +13,7 @@ public sealed class AacEncoderProvider : IEncoderProvider
     public string DisplayName => "AAC";
     public bool IsAvailable => true;
     public string? UnavailableReason => null;
-    public EncoderPluginType PluginType => EncoderPluginType.BuiltIn;
+    public EncoderPluginType PluginType => EncoderPluginType.Aac;
 
     public IReadOnlyList<string> GetSupportedFormats() => ["AAC"];
 
@@ -33,7 +33,7 @@ public sealed class AacEncoderProvider : IEncoderProvider
 
     public IReadOnlyList<ChannelMode> GetSupportedChannelModes(string format) => [ChannelMode.Stereo, ChannelMode.Mono];
 
-    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.CBR, BitrateMode.VBR];
+    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.Cbr, BitrateMode.Vbr];
 
     public IReadOnlyList<string> GetQualityPresets(string format)
         => Qualities.ToList();

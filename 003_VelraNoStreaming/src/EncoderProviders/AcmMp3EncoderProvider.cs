@@ -13,14 +13,14 @@ public sealed class AcmMp3EncoderProvider : IEncoderProvider
     public string DisplayName => "Legacy MP3 (ACM Codec)";
     public bool IsAvailable => false;
     public string? UnavailableReason => "ACM MP3 codec not installed on this system. Use MP3 Normal instead.";
-    public EncoderPluginType PluginType => EncoderPluginType.Acm;
+    public EncoderPluginType PluginType => EncoderPluginType.LegacyMp3Acm;
 
     public IReadOnlyList<string> GetSupportedFormats() => ["MP3"];
 
     public IReadOnlyList<int> GetSupportedBitrates(string format, int sampleRate, ChannelMode channelMode, BitrateMode bitrateMode) => [128];
     public IReadOnlyList<int> GetSupportedSampleRates(string format, ChannelMode channelMode) => [44100];
     public IReadOnlyList<ChannelMode> GetSupportedChannelModes(string format) => [ChannelMode.Stereo];
-    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.CBR];
+    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.Cbr];
     public IReadOnlyList<string> GetQualityPresets(string format) => ["Normal"];
 
     /// <summary>

@@ -17,7 +17,7 @@ public sealed class Mp3EncoderProvider : IEncoderProvider
     public string DisplayName => "MP3 Normal";
     public bool IsAvailable => true;
     public string? UnavailableReason => null;
-    public EncoderPluginType PluginType => EncoderPluginType.Import;
+    public EncoderPluginType PluginType => EncoderPluginType.Mp3Normal;
 
     public IReadOnlyList<string> GetSupportedFormats() => ["MP3"];
 
@@ -33,7 +33,7 @@ public sealed class Mp3EncoderProvider : IEncoderProvider
 
     public IReadOnlyList<ChannelMode> GetSupportedChannelModes(string format) => [ChannelMode.Stereo, ChannelMode.Mono];
 
-    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.CBR, BitrateMode.VBR, BitrateMode.ABR];
+    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.Cbr, BitrateMode.Vbr, BitrateMode.Abr];
 
     public IReadOnlyList<string> GetQualityPresets(string format)
         => Qualities.ToList();

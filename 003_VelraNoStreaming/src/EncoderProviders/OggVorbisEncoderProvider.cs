@@ -13,7 +13,7 @@ public sealed class OggVorbisEncoderProvider : IEncoderProvider
     public string DisplayName => "OGG (Vorbis)";
     public bool IsAvailable => true;
     public string? UnavailableReason => null;
-    public EncoderPluginType PluginType => EncoderPluginType.Plugin;
+    public EncoderPluginType PluginType => EncoderPluginType.OggVorbis;
 
     public IReadOnlyList<string> GetSupportedFormats() => ["OGG Vorbis"];
 
@@ -28,7 +28,7 @@ public sealed class OggVorbisEncoderProvider : IEncoderProvider
 
     public IReadOnlyList<ChannelMode> GetSupportedChannelModes(string format) => [ChannelMode.Stereo, ChannelMode.Mono];
 
-    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.CBR, BitrateMode.VBR, BitrateMode.ABR];
+    public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) => [BitrateMode.Cbr, BitrateMode.Vbr, BitrateMode.Abr];
 
     public IReadOnlyList<string> GetQualityPresets(string format)
         => Qualities.ToList();

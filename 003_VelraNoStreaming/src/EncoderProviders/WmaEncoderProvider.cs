@@ -14,10 +14,10 @@ public sealed class WmaEncoderProvider : IEncoderProvider
     public bool IsAvailable => true;
     public string? UnavailableReason => null;
     /// <summary>
-    /// Reported as an FFmpeg plugin: the wmav2 encoder and asf container returned below drive the
+    /// Reported as the WMA plugin; the wmav2 encoder and asf container returned below drive the
     /// encode.
     /// </summary>
-    public EncoderPluginType PluginType => EncoderPluginType.Ffmpeg;
+    public EncoderPluginType PluginType => EncoderPluginType.Wma;
 
     public IReadOnlyList<string> GetSupportedFormats() => new[] { "WMA" };
 
@@ -44,7 +44,7 @@ public sealed class WmaEncoderProvider : IEncoderProvider
     /// Only constant bitrate is offered.
     /// </summary>
     public IReadOnlyList<BitrateMode> GetSupportedBitrateModes(string format) =>
-        new[] { BitrateMode.Constant };
+        new[] { BitrateMode.Cbr };
 
     public IReadOnlyList<string> GetQualityPresets(string format) => Qualities.ToList();
 
