@@ -403,6 +403,9 @@ public sealed class BassAudioEngine : IAudioEngine
             try
             {
                 _available = Bass.Init();
+                // An already initialised BASS, e.g. from the mixer bus, counts as available.
+                if (!_available && Bass.LastError == Errors.Already)
+                    _available = true;
                 System.IO.File.AppendAllText(LogPath, $"[BassAudioEngine] Bass.Init()={_available} err={Bass.LastError}{Environment.NewLine}");
                 if (!_available)
                     System.IO.File.AppendAllText(LogPath, $"[BassAudioEngine] BASS init failed: {Bass.LastError}{Environment.NewLine}");
