@@ -56,10 +56,11 @@ public sealed class AudioTests : IDisposable
         return tcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
-    private async Task<IAudioEngine> PlayDeck(string file)
+    /// <summary>Plays a file on deck A of a started bus, as the example does.</summary>
+    internal static async Task<IAudioEngine> PlayDeck(BassMixerBus bus, string file)
     {
-        _bus.EnsureStarted();
-        var deck = new AudioEngineFactory(_bus).Create(MixerSources.DeckA);
+        bus.EnsureStarted();
+        var deck = new AudioEngineFactory(bus).Create(MixerSources.DeckA);
         await deck.LoadAsync(file);
         deck.Play();
         return deck;
@@ -130,7 +131,7 @@ public sealed class AudioTests : IDisposable
         _bus.EnsureStarted();
         Assert.All(await CaptureAsync(_bus), s => Assert.Equal(0, s));
 
-        using var deck = await PlayDeck(Tone(Path.Combine(_dir, "mix.wav"), 5, 0.05f, 0.05f));
+        using var deck = await PlayDeck(_bus, Tone(Path.Combine(_dir, "mix.wav"), 5, 0.05f, 0.05f));
         var mix = await CaptureAsync(_bus);
         Assert.Equal(0, mix.Length % 2);
         Assert.InRange(mix.Max(), 1500, 1700);
@@ -151,7 +152,7 @@ public sealed class AudioTests : IDisposable
         _bus.EnsureStarted();
         // Reading the meters lets the peak held from earlier audio fall away.
         for (var i = 0; i < 30000; i++) DspBridge.GetMeters();
-        using var deck = await PlayDeck(Tone(Path.Combine(_dir, "quiet.wav"), 10, 0.05f, 0.02f));
+        using var deck = await PlayDeck(_bus, Tone(Path.Combine(_dir, "quiet.wav"), 10, 0.05f, 0.02f));
         try
         {
             await Task.Delay(200);

@@ -33,16 +33,6 @@ public sealed class PipelineTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    /// <summary>Plays a tone on a deck of the bus, as the example does.</summary>
-    private async Task<VelraNo.Core.Abstractions.IAudioEngine> PlayDeck()
-    {
-        _bus.EnsureStarted();
-        var deck = new AudioEngineFactory(_bus).Create(MixerSources.DeckA);
-        await deck.LoadAsync(AudioTests.Tone(Path.Combine(_dir, "track.wav"), 30, 0.3f, 0.3f, 440));
-        deck.Play();
-        return deck;
-    }
-
     /// <summary>Answers one source handshake and returns its headers and the first bytes of audio.</summary>
     private async Task<(List<string> Head, byte[] Audio, TcpClient Client)> AcceptSourceAsync(int bytes)
     {
@@ -64,7 +54,7 @@ public sealed class PipelineTests : IDisposable
     [Fact]
     public async Task MixerToServer_StreamsMp3AndNowPlaying()
     {
-        using var deck = await PlayDeck();
+        using var deck = await AudioTests.PlayDeck(_bus, AudioTests.Tone(Path.Combine(_dir, "track.wav"), 30, 0.3f, 0.3f, 440));
         var source = AcceptSourceAsync(8192);
 
         await _service.StartAsync(Station(Port));
@@ -96,7 +86,7 @@ public sealed class PipelineTests : IDisposable
         {
             lock (_statuses) return _statuses.Count(s => s.State == StreamerState.Reconnecting);
         }
-        using var deck = await PlayDeck();
+        using var deck = await AudioTests.PlayDeck(_bus, AudioTests.Tone(Path.Combine(_dir, "track.wav"), 30, 0.3f, 0.3f, 440));
         var first = AcceptSourceAsync(4096);
         await _service.StartAsync(Station(Port));
         (await first.WaitAsync(TimeSpan.FromSeconds(20))).Client.Dispose();
