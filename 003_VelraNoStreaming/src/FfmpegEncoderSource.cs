@@ -49,7 +49,7 @@ public sealed class FfmpegEncoderSource(ILogger<FfmpegEncoderSource>? logger = n
         {
             "-hide_banner", "-loglevel", "error",
             "-f", "s16le", "-ar", $"{sampleRate}", "-ac", $"{channels}", "-i", "pipe:0",
-            "-c:a", encoder, "-b:a", $"{bitrate}k", "-ar", $"{sampleRate}", "-ac", $"{channels}",
+            "-c:a", encoder, "-b:a", $"{bitrate}k",
             "-flush_packets", "1", "-f", format, "pipe:1",
         })
             info.ArgumentList.Add(arg);
