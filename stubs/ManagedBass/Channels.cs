@@ -45,11 +45,17 @@ internal abstract class Channel
     public virtual void SetState(PlaybackState state) => State = state;
     public virtual void Free() => Mixer?.Remove(this);
 
-    /// <summary>Reads whole frames in the channel's own format, then runs its DSPs and takes its level.</summary>
-    public int Read(byte[] buffer, int count)
+    public int Read(byte[] buffer, int count) => Read(buffer, count, out _);
+
+    /// <summary>
+    /// Reads whole frames in the channel's own format, then runs its DSPs and takes its level; the
+    /// samples as floats come out too.
+    /// </summary>
+    public int Read(byte[] buffer, int count, out float[] samples)
     {
         int got;
         lock (Sync) got = ReadRaw(buffer, count - count % BytesPerFrame);
+        samples = [];
         if (got <= 0) return got;
 
         var dsps = _dsps;
@@ -67,7 +73,7 @@ internal abstract class Channel
             }
         }
 
-        var samples = Samples.FromBytes(buffer.AsSpan(0, got), IsFloat);
+        samples = Samples.FromBytes(buffer.AsSpan(0, got), IsFloat);
         float left = 0, right = 0;
         for (var i = 0; i < samples.Length; i++)
         {
@@ -228,8 +234,7 @@ internal sealed class MixerChannel(int frequency, int chans, BassFlags flags) : 
         {
             var frames = buffer.Length / chans;
             var bytes = new byte[frames * source.BytesPerFrame];
-            var got = source.Read(bytes, bytes.Length);
-            var input = Samples.FromBytes(bytes.AsSpan(0, Math.Max(got, 0)), source.IsFloat);
+            source.Read(bytes, bytes.Length, out var input);
             var inChans = source.Chans;
             var gotFrames = input.Length / inChans;
             for (var f = 0; f < gotFrames; f++)
