@@ -138,8 +138,10 @@ public sealed class AudioTests : IDisposable
 
         _bus.SetSourceCue(MixerSources.DeckA, true);
         Assert.True(_bus.IsSourceCue(MixerSources.DeckA));
+        Assert.All(await CaptureAsync(_bus), s => Assert.Equal(0, s));
         _bus.SetSourceCue(MixerSources.DeckA, false);
         Assert.False(_bus.IsSourceCue(MixerSources.DeckA));
+        Assert.InRange((await CaptureAsync(_bus)).Max(), 1500, 1700);
         Assert.False(_bus.IsSourceCue(MixerSources.DeckB));
 
         _bus.SetSourceVolume(MixerSources.DeckA, 0f);
