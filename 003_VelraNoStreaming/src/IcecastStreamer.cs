@@ -149,7 +149,9 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
                 {
                     await PumpAsync(net, encodedAudio, conn, pumpToken);
                 }
-                catch (OperationCanceledException)
+                // Once the pump is stopped, whatever it throws counts as the cancellation, so an old
+                // pump never reports an error over the status of a newer connection.
+                catch (Exception) when (pumpToken.IsCancellationRequested)
                 {
                     _logger?.LogInformation("[{Station}] Audio pump cancelled", station.Name);
                 }
@@ -194,12 +196,14 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
     }
 
     /// <summary>
-    /// Stopping only requests cancellation. The pump notices it, exits, and closes the client in
-    /// its finally block, so the connection may still be open when this returns.
+    /// Stopping requests cancellation and reports Disconnected. The pump notices it, exits, and
+    /// closes the client in its finally block, so the connection may still be open when this
+    /// returns.
     /// </summary>
     public Task StopAsync()
     {
         _cts?.Cancel();
+        SetStatus(Status with { State = StreamerState.Disconnected });
         return Task.CompletedTask;
     }
 
@@ -396,8 +400,8 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
         while (!ct.IsCancellationRequested)
         {
             var read = await encodedAudio.ReadAsync(buffer, 0, buffer.Length, ct);
-            // A read of 0 means the encoder stream has ended, so the pump stops normally and the
-            // finally block closes the connection.
+            // A read of 0 means the encoder stream has ended, so the pump stops, reports
+            // Disconnected, and the finally block closes the connection.
             if (read == 0)
                 break;
 
@@ -419,9 +423,12 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
         }
 
         _logger?.LogInformation("Audio pump ended after {BytesSent} bytes", bytesSent);
-        // The final byte count is always published here, including data sent since the last
-        // once-a-second report.
-        SetStatus(Status with { BytesSent = bytesSent, Uptime = DateTime.UtcNow - _connectedAt });
+        // A stopped pump reports nothing more. Otherwise the encoded stream has ended, and the
+        // final byte count, including data sent since the last once-a-second report, is published
+        // with Disconnected.
+        if (ct.IsCancellationRequested)
+            return;
+        SetStatus(Status with { State = StreamerState.Disconnected, BytesSent = bytesSent, Uptime = DateTime.UtcNow - _connectedAt });
     }
 
     private void SetStatus(StreamingStatus status)

@@ -13,13 +13,15 @@ public sealed class PipelineTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("velrano-pipeline").FullName;
     private readonly TcpListener _server = new(IPAddress.Loopback, 0);
     private readonly BassMixerBus _bus = new();
+    private readonly MixerCaptureSource _capture;
     private readonly StreamingService _service;
     private readonly List<StreamingStatus> _statuses = new();
 
     public PipelineTests()
     {
         _server.Start();
-        _service = new StreamingService(new IcecastStreamer(), new FfmpegEncoderSource(), new MixerCaptureSource(_bus));
+        _capture = new MixerCaptureSource(_bus);
+        _service = new StreamingService(new IcecastStreamer(), new FfmpegEncoderSource(), _capture);
         _service.StatusChanged += (_, s) => { lock (_statuses) _statuses.Add(s); };
     }
 
@@ -75,7 +77,15 @@ public sealed class PipelineTests : IDisposable
             });
             await _service.UpdateNowPlayingAsync("Velra - Tone");
             Assert.StartsWith("GET /admin/metadata?mode=updinfo&mount=/live&song=Velra%20-%20Tone ", await metadata);
+
+            // Ending the PCM lets ffmpeg finish, and the end of the encoded stream is a drop.
+            _capture.Stop();
+            using var again = (await AcceptSourceAsync(4096).WaitAsync(TimeSpan.FromSeconds(20))).Client;
+            lock (_statuses)
+                Assert.Equal([StreamerState.Connecting, StreamerState.Connected, StreamerState.Disconnected, StreamerState.Reconnecting],
+                    _statuses.Select(s => s.State).Distinct().Take(4));
             await _service.StopAsync();
+            Assert.Equal(StreamerState.Disconnected, _service.Status.State);
         }
     }
 

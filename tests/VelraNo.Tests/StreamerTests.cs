@@ -63,12 +63,15 @@ public sealed class StreamerTests : IDisposable
             return (head, body.ToArray());
         });
         using var streamer = new IcecastStreamer();
+        var states = new List<StreamerState>();
+        streamer.StatusChanged += (_, s) => states.Add(s.State);
         var done = WaitFor(streamer, s => s.BytesSent == audio.Length);
 
         await streamer.StartAsync(new MemoryStream(audio), Station(Port));
 
         var status = await done;
-        Assert.Equal(StreamerState.Connected, status.State);
+        Assert.Equal(StreamerState.Disconnected, status.State);
+        Assert.Equal([StreamerState.Connecting, StreamerState.Connected, StreamerState.Disconnected], states);
         var (head, body) = await server;
         var auth = Convert.ToBase64String(Encoding.ASCII.GetBytes("source:hackme"));
         Assert.Equal("PUT /live HTTP/1.1", head[0]);
@@ -132,7 +135,7 @@ public sealed class StreamerTests : IDisposable
         await streamer.StartAsync(new MemoryStream(new byte[5000]), Station(Port, StreamType.Shoutcast1));
 
         var (password, head, length) = await server;
-        Assert.Equal(StreamerState.Connected, streamer.Status.State);
+        Assert.Equal(StreamerState.Disconnected, streamer.Status.State);
         Assert.Equal("hackme", password);
         Assert.Contains("icy-name: Velra FM", head);
         Assert.DoesNotContain(head, h => h.StartsWith("Authorization"));
@@ -156,7 +159,7 @@ public sealed class StreamerTests : IDisposable
         await streamer.StartAsync(new MemoryStream(new byte[10]), Station(1, djPort: Port));
 
         Assert.Equal("source:hackme", await server);
-        Assert.Equal(StreamerState.Connected, streamer.Status.State);
+        Assert.Equal(StreamerState.Disconnected, streamer.Status.State);
     }
 
     [Fact]
