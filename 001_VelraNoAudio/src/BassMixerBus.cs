@@ -224,8 +224,10 @@ public sealed class BassMixerBus : IMixerBus
         Marshal.Copy(buffer, chunk, 0, length);
         lock (_cueLock)
             _cueBuffer.AddRange(chunk);
-        // A cued source is only heard on cue, so the block that goes on into the mix is silenced.
-        Marshal.Copy(new byte[length], 0, buffer, length);
+        // A cued source is only heard on cue, so the block that goes on into the mix is silenced;
+        // the copy, already added to the cue buffer, is cleared and reused for that.
+        Array.Clear(chunk);
+        Marshal.Copy(chunk, 0, buffer, length);
     }
 
     private void ApplyCueVolume()
