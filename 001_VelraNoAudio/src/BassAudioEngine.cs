@@ -216,15 +216,17 @@ public sealed class BassAudioEngine : IAudioEngine
                 if (!_sourceAdded)
                 {
                     System.IO.File.AppendAllText(LogPath, $"[BassAudioEngine] Play fallback for {_sourceName}: {_currentFile}{Environment.NewLine}");
+                    // The fallback carries the earlier stream's position over, so a resume or a seek
+                    // made while paused is not lost when that stream is freed.
+                    var resumeAt = Bass.ChannelGetPosition(_stream, PositionFlags.Bytes);
                     FreeStream();
-                    // The fallback starts from the beginning of the file, because the earlier
-                    // stream and its position were freed.
                     _stream = Bass.CreateStream(_currentFile!, 0, 0, BassFlags.Default);
                     if (_stream == 0)
                     {
                         System.IO.File.AppendAllText(LogPath, $"[BassAudioEngine] Play fallback CreateStream failed err={Bass.LastError}{Environment.NewLine}");
                         return;
                     }
+                    Bass.ChannelSetPosition(_stream, resumeAt, PositionFlags.Bytes);
                     _duration = TimeSpan.FromSeconds(Bass.ChannelBytes2Seconds(_stream, Bass.ChannelGetLength(_stream)));
                     InstallEq();
                     ApplyVolume();
@@ -356,19 +358,23 @@ public sealed class BassAudioEngine : IAudioEngine
         RaisePosition(left, right);
         if (ended)
         {
+            // The timer is stopped under the lock, so a Play from another thread after it keeps its
+            // timer.
             lock (_lock)
             {
                 _isPlaying = false;
                 _level = 0;
+                _timer.Stop();
             }
-            _timer.Stop();
             PlaybackEnded?.Invoke(this, EventArgs.Empty);
         }
     }
     private void RaisePosition(double levelLeft = 0, double levelRight = 0)
     {
+        PositionChangedEventArgs args;
         lock (_lock)
-            PositionChanged?.Invoke(this, new PositionChangedEventArgs(_position, _duration, _level, levelLeft, levelRight));
+            args = new PositionChangedEventArgs(_position, _duration, _level, levelLeft, levelRight);
+        PositionChanged?.Invoke(this, args);
     }
 
     private void FreeStream()

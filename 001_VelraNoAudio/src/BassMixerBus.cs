@@ -44,6 +44,7 @@ public sealed class BassMixerBus : IMixerBus
     private readonly Dictionary<string, int> _channels = new();
     private readonly Dictionary<string, float> _sourceVolumes = new();
     private readonly Dictionary<string, int> _directSources = new();
+    private readonly Dictionary<string, int> _directDsp = new();
     private readonly Dictionary<string, int> _cueDsp = new();
     private int _mixer;
     private int _monitor;
@@ -59,7 +60,8 @@ public sealed class BassMixerBus : IMixerBus
     private long _dspCallCount;
     private long _captureSampleCount;
 
-    private readonly List<byte> _dspBuffer = new();
+    /// <summary>Direct-source data waiting for the capture loop, one buffer per channel.</summary>
+    private readonly Dictionary<int, List<byte>> _dspBuffers = new();
     private readonly object _dspLock = new();
     private readonly List<byte> _cueBuffer = new();
     private readonly object _cueLock = new();
@@ -183,6 +185,8 @@ public sealed class BassMixerBus : IMixerBus
             if (_channels.TryGetValue(sourceName, out var ch) && ch != 0)
             {
                 try { BassMix.MixerRemoveChannel(ch); } catch { }
+                // A removed source leaves cue too.
+                if (_cueDsp.Remove(sourceName, out var cueDsp)) try { Bass.ChannelRemoveDSP(ch, cueDsp); } catch { }
             }
             _channels.Remove(sourceName);
         }
@@ -192,15 +196,24 @@ public sealed class BassMixerBus : IMixerBus
     {
         if (channelHandle == 0) return;
         lock (_lock)
+        {
             _directSources[sourceName] = channelHandle;
-        // Direct sources are tapped with a DSP whose data the capture loop forwards ahead of the
-        // mixer output.
-        Bass.ChannelSetDSP(channelHandle, DspCapture);
+            // Direct sources are tapped with a DSP whose data the capture loop mixes and forwards
+            // ahead of the mixer output.
+            _directDsp[sourceName] = Bass.ChannelSetDSP(channelHandle, DspCapture);
+        }
     }
 
     public void RemoveDirectSource(string sourceName)
     {
-        lock (_lock) _directSources.Remove(sourceName);
+        lock (_lock)
+        {
+            if (!_directSources.Remove(sourceName, out var ch)) return;
+            // The taps come off with the source, so it feeds neither capture nor cue any more.
+            if (_directDsp.Remove(sourceName, out var dsp)) Bass.ChannelRemoveDSP(ch, dsp);
+            if (!_channels.ContainsKey(sourceName) && _cueDsp.Remove(sourceName, out var cueDsp)) Bass.ChannelRemoveDSP(ch, cueDsp);
+            lock (_dspLock) _dspBuffers.Remove(ch);
+        }
     }
 
     private void DspCapture(int handle, int channel, IntPtr buffer, int length, IntPtr user)
@@ -209,7 +222,11 @@ public sealed class BassMixerBus : IMixerBus
         var chunk = new byte[length];
         Marshal.Copy(buffer, chunk, 0, length);
         lock (_dspLock)
-            _dspBuffer.AddRange(chunk);
+        {
+            if (!_dspBuffers.TryGetValue(channel, out var pending))
+                _dspBuffers[channel] = pending = new List<byte>();
+            pending.AddRange(chunk);
+        }
         // Called on the BASS DSP thread; the counter only throttles logging to one line per 200
         // calls.
         _dspCallCount++;
@@ -351,8 +368,8 @@ public sealed class BassMixerBus : IMixerBus
     {
         lock (_lock)
         {
-            if (_monitor == 0) return;
-            Bass.ChannelSetAttribute(_monitor, ChannelAttribute.Volume, _masterVolume);
+            if (_mixer == 0) return;
+            Bass.ChannelSetAttribute(_mixer, ChannelAttribute.Volume, _masterVolume);
         }
     }
 
@@ -378,12 +395,21 @@ public sealed class BassMixerBus : IMixerBus
             var dspLen = 0;
             lock (_dspLock)
             {
-                if (_dspBuffer.Count > 0)
+                // The direct sources with data waiting are summed as 16-bit samples, clipped, over
+                // the length that all of them have.
+                var pending = _dspBuffers.Values.Where(b => b.Count > 0).ToList();
+                if (pending.Count > 0)
                 {
-                    dspLen = Math.Min(_dspBuffer.Count, ChunkSize);
+                    dspLen = Math.Min(pending.Min(b => b.Count), ChunkSize);
                     dspChunk = new byte[dspLen];
-                    _dspBuffer.CopyTo(0, dspChunk, 0, dspLen);
-                    _dspBuffer.RemoveRange(0, dspLen);
+                    var mix = MemoryMarshal.Cast<byte, short>(dspChunk.AsSpan());
+                    foreach (var b in pending)
+                    {
+                        var src = MemoryMarshal.Cast<byte, short>(CollectionsMarshal.AsSpan(b)[..dspLen]);
+                        for (var i = 0; i < mix.Length; i++)
+                            mix[i] = (short)Math.Clamp(mix[i] + src[i], short.MinValue, short.MaxValue);
+                        b.RemoveRange(0, dspLen);
+                    }
                 }
             }
             // While direct-source data is waiting, it is sent instead of the mixer output and the
@@ -466,6 +492,14 @@ public sealed class BassMixerBus : IMixerBus
         lock (_lock)
         {
             DspBridge.Processor.Detach();
+            // The cue and direct-source taps come off the channels, which outlive the bus.
+            foreach (var (name, dsp) in _cueDsp)
+            {
+                var ch = _channels.TryGetValue(name, out var mixedCh) ? mixedCh : _directSources.GetValueOrDefault(name);
+                try { Bass.ChannelRemoveDSP(ch, dsp); } catch { }
+            }
+            foreach (var (name, dsp) in _directDsp)
+                try { Bass.ChannelRemoveDSP(_directSources[name], dsp); } catch { }
             foreach (var ch in _channels.Values)
             {
                 try { BassMix.MixerRemoveChannel(ch); } catch { }

@@ -23,6 +23,7 @@ public sealed class DspProcessor : IDisposable
     /// </summary>
     private const int SampleRate = 44100;
     private int _channel;
+    private int _dsp;
 
     // ---- EQ state (biquad coefficients) ----
     private double _eqLowGain  = 0;   // dB, low shelf @ 100 Hz
@@ -86,8 +87,8 @@ public sealed class DspProcessor : IDisposable
     private long _corrSamples = 0;
 
     /// <summary>
-    /// Guards parameters and meter accumulators; the callback copies parameters under it but
-    /// updates filter, envelope and meter state outside it.
+    /// Guards parameters and meter accumulators; the callback copies parameters and updates the
+    /// meters under it, but updates filter and envelope state outside it.
     /// </summary>
     private readonly object _lock = new();
 
@@ -95,7 +96,8 @@ public sealed class DspProcessor : IDisposable
     private sealed class Biquad
     {
         private double _b0, _b1, _b2, _a1, _a2;
-        private double _x1, _x2, _y1, _y2; // states
+        // states, one per channel of interleaved stereo
+        private readonly double[] _x1 = new double[2], _x2 = new double[2], _y1 = new double[2], _y2 = new double[2];
 
         /// <summary>
         /// Shelf coefficients normalized by a0 so Process needs no divide. A is the square root of
@@ -137,9 +139,9 @@ public sealed class DspProcessor : IDisposable
         {
             var A = Math.Pow(10, gainDb / 40);
             var w0 = 2 * Math.PI * freq / sr;
-            // Bandwidth bw is in octaves; the Log10(2) term and sinh spread turn it into the
-            // filter's alpha.
-            var alpha = Math.Sin(w0) / (2 * Math.Log10(2)) * Math.Sinh(bw * w0 / 2);
+            // Bandwidth bw is in octaves; the Ln(2) term and sinh spread turn it into the filter's
+            // alpha.
+            var alpha = Math.Sin(w0) * Math.Sinh(Math.Log(2) / 2 * bw * w0 / Math.Sin(w0));
             var cos_w0 = Math.Cos(w0);
             var b0 = 1 + alpha * A;
             var b1 = -2 * cos_w0;
@@ -154,13 +156,13 @@ public sealed class DspProcessor : IDisposable
         { _b0 = b0; _b1 = b1; _b2 = b2; _a1 = a1; _a2 = a2; }
 
         /// <summary>
-        /// Direct form I; the two input and two output samples of history are kept per instance, so
-        /// one instance must see one continuous signal.
+        /// Direct form I; the two input and two output samples of history are kept per channel c (0
+        /// left, 1 right), so interleaved stereo is filtered as two continuous signals.
         /// </summary>
-        public double Process(double x)
+        public double Process(double x, int c)
         {
-            var y = _b0 * x + _b1 * _x1 + _b2 * _x2 - _a1 * _y1 - _a2 * _y2;
-            _x2 = _x1; _x1 = x; _y2 = _y1; _y1 = y;
+            var y = _b0 * x + _b1 * _x1[c] + _b2 * _x2[c] - _a1 * _y1[c] - _a2 * _y2[c];
+            _x2[c] = _x1[c]; _x1[c] = x; _y2[c] = _y1[c]; _y1[c] = y;
             return y;
         }
     }
@@ -180,15 +182,17 @@ public sealed class DspProcessor : IDisposable
         lock (_lock)
         {
             _channel = channel;
-            Bass.ChannelSetDSP(channel, DspCallback, IntPtr.Zero);
+            _dsp = Bass.ChannelSetDSP(channel, DspCallback, IntPtr.Zero);
         }
     }
 
     public void Detach()
     {
-        // Only clears the stored handle; the DSP stays set on the BASS channel until that channel
-        // is freed.
-        lock (_lock) { _channel = 0; }
+        // Clears the stored handle and takes the DSP off that BASS channel, outside the lock that
+        // the callback also takes.
+        int channel;
+        lock (_lock) { channel = _channel; _channel = 0; }
+        if (channel != 0) Bass.ChannelRemoveDSP(channel, _dsp);
     }
 
     public void SetEq(int band, double gainDb)
@@ -334,9 +338,9 @@ public sealed class DspProcessor : IDisposable
             for (var i = 0; i < samples; i++)
             {
                 var s = data[i];
-                s = (float)lf.Process(s);
-                s = (float)pf.Process(s);
-                s = (float)hf.Process(s);
+                s = (float)lf.Process(s, i % 2);
+                s = (float)pf.Process(s, i % 2);
+                s = (float)hf.Process(s, i % 2);
                 data[i] = s;
             }
         }
@@ -449,7 +453,7 @@ public sealed class DspProcessor : IDisposable
             var bf = _bassBoost;
             for (var i = 0; i < samples; i++)
             {
-                data[i] = (float)bf.Process(data[i]);
+                data[i] = (float)bf.Process(data[i], i % 2);
             }
         }
 
@@ -461,25 +465,29 @@ public sealed class DspProcessor : IDisposable
         }
 
         // metering (track peak + rms + correlation)
-        var peakFrames = samples / 2;
-        for (var f = 0; f < peakFrames; f++)
+        // Under the lock, as GetMeters reads and resets these accumulators there.
+        lock (_lock)
         {
-            var li = f * 2;
-            var ri = f * 2 + 1;
-            float l = data[li], r = data[ri];
-            var aL = Math.Abs(l);
-            var aR = Math.Abs(r);
-            // Peak only grows here; GetMeters is what lets it fall.
-            if (aL > _peakLinear) _peakLinear = aL;
-            if (aR > _peakLinear) _peakLinear = aR;
+            var peakFrames = samples / 2;
+            for (var f = 0; f < peakFrames; f++)
+            {
+                var li = f * 2;
+                var ri = f * 2 + 1;
+                float l = data[li], r = data[ri];
+                var aL = Math.Abs(l);
+                var aR = Math.Abs(r);
+                // Peak only grows here; GetMeters is what lets it fall.
+                if (aL > _peakLinear) _peakLinear = aL;
+                if (aR > _peakLinear) _peakLinear = aR;
 
-            _rmsSum += l * l + r * r;
-            _rmsSamples += 2;
+                _rmsSum += l * l + r * r;
+                _rmsSamples += 2;
 
-            _corrSumLR += l * r;
-            _corrSumL2 += l * l;
-            _corrSumR2 += r * r;
-            _corrSamples += 1;
+                _corrSumLR += l * r;
+                _corrSumL2 += l * l;
+                _corrSumR2 += r * r;
+                _corrSamples += 1;
+            }
         }
 
         Marshal.Copy(data, 0, buffer, samples);

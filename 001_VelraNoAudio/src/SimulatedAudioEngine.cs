@@ -167,23 +167,27 @@ public sealed class SimulatedAudioEngine : IAudioEngine, IDisposable
         // the engine.
         if (ended)
         {
-            _timer.Stop();
+            // Stopped only while still ended, so a Play from another thread since then keeps its
+            // timer.
+            lock (_lock) if (!_isPlaying) _timer.Stop();
             PlaybackEnded?.Invoke(this, EventArgs.Empty);
         }
     }
 
     private void RaisePosition()
     {
+        PositionChangedEventArgs args;
         lock (_lock)
         {
-            // Handlers run while the lock is held, so a handler that blocks on another thread
-            // using this engine can deadlock.
-            PositionChanged?.Invoke(this, new PositionChangedEventArgs(
+            // Handlers run after the lock is released, so a handler that blocks on another thread
+            // using this engine does not deadlock.
+            args = new PositionChangedEventArgs(
                 _position,
                 _duration,
                 _level,
                 0,
-                0));
+                0);
         }
+        PositionChanged?.Invoke(this, args);
     }
 }

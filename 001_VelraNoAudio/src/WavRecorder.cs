@@ -64,11 +64,13 @@ public sealed class WavRecorder : IVoiceRecorder
 
         if (_recordStream == 0)
         {
-            // The record device stays initialized on this path; only the buffer is released.
+            // The record device is freed too, so a later Start can initialize it again.
+            var error = Bass.LastError;
+            Bass.RecordFree();
             _buffer.Dispose();
             _buffer = null;
             throw new InvalidOperationException(
-                $"BASS could not start recording: {Bass.LastError}");
+                $"BASS could not start recording: {error}");
         }
 
         IsRecording = true;

@@ -19,7 +19,7 @@ public enum BassFlags
     MixerNonStop = 0x4,
 }
 
-public enum Errors { OK, Init, Already, Handle, FileOpen, FileFormat, Position }
+public enum Errors { OK, Init, Already, Handle, FileOpen, FileFormat, Position, Decode }
 
 public enum PositionFlags { Bytes }
 

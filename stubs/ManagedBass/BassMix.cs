@@ -9,11 +9,12 @@ public static class BassMix
         return Bass.Register(new MixerChannel(frequency, channels, flags));
     }
 
-    /// <summary>Adds a source; its rate and channel count are brought to the mixer's whatever the flags.</summary>
+    /// <summary>Adds a decoding source; its rate and channel count are brought to the mixer's whatever the flags.</summary>
     public static bool MixerAddChannel(int handle, int channel, BassFlags flags)
     {
         if (Bass.Get(handle) is not MixerChannel mixer || Bass.Get(channel) is not { } source)
             return Bass.Fail(Errors.Handle);
+        if (!source.Flags.HasFlag(BassFlags.Decode)) return Bass.Fail(Errors.Decode);
         if (source.Mixer is not null) return Bass.Fail(Errors.Already);
         mixer.Add(source);
         return Bass.Ok();

@@ -114,6 +114,7 @@ internal sealed class FileChannel(WaveFileReader reader, BassFlags flags)
     private readonly ISampleProvider _samples = reader.ToSampleProvider();
     private readonly long _frames = reader.Length / reader.WaveFormat.BlockAlign;
     private long _frame;
+    private bool _freed;
 
     public override long Length => _frames * BytesPerFrame;
 
@@ -136,13 +137,18 @@ internal sealed class FileChannel(WaveFileReader reader, BassFlags flags)
     public override void Free()
     {
         base.Free();
-        lock (Sync) reader.Dispose();
+        lock (Sync)
+        {
+            // The device may still hold the channel from before it was freed; it then reads nothing.
+            _freed = true;
+            reader.Dispose();
+        }
     }
 
     protected override int ReadRaw(byte[] buffer, int count)
     {
         var floats = new float[count / BytesPerFrame * Chans];
-        var got = _samples.Read(floats);
+        var got = _freed ? 0 : _samples.Read(floats);
         got -= got % Chans;
         _frame += got / Chans;
         // The end of the file stops the channel, as BASS does.
@@ -217,7 +223,8 @@ internal sealed class MixerChannel(int frequency, int chans, BassFlags flags) : 
         {
             if (source.State != PlaybackState.Playing) continue;
             var got = samples.Read(block);
-            for (var i = 0; i < got; i++) mix[i] += block[i] * source.Volume;
+            // Each source at its volume, and the sum at the mixer's own volume.
+            for (var i = 0; i < got; i++) mix[i] += block[i] * source.Volume * Volume;
             any |= got > 0;
         }
         if (!any && !Flags.HasFlag(BassFlags.MixerNonStop)) return 0;

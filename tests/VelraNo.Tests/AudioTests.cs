@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using ManagedBass;
 using NAudio.Wave;
 using VelraNo.Audio;
 using VelraNo.Core.Abstractions;
@@ -56,6 +57,14 @@ public sealed class AudioTests : IDisposable
         return tcs.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    /// <summary>Whether a read on another thread, as a listener marshalling to a UI makes, ends within a second.</summary>
+    private static bool ReadsFromAnotherThread(Action read)
+    {
+        var reader = new Thread(() => read());
+        reader.Start();
+        return reader.Join(1000);
+    }
+
     /// <summary>Plays a file on deck A of a started bus, as the example does.</summary>
     internal static async Task<IAudioEngine> PlayDeck(BassMixerBus bus, string file)
     {
@@ -76,7 +85,11 @@ public sealed class AudioTests : IDisposable
 
         await deck.LoadAsync(Tone(Path.Combine(_dir, "deck.wav"), 1.5, 0.5f, 0.5f));
         Assert.Equal(1.5, deck.Duration.TotalSeconds, 3);
-        var moving = Wait<PositionChangedEventArgs>(set => deck.PositionChanged += (_, e) => { if (e.Position > TimeSpan.Zero && e.Level > 0.4) set(e); });
+        // A listener that reads the deck from another thread, as one marshalling to a UI does.
+        var moving = Wait<PositionChangedEventArgs>(set => deck.PositionChanged += (_, e) =>
+        {
+            if (e.Position > TimeSpan.Zero && e.Level > 0.4 && ReadsFromAnotherThread(() => _ = deck.Position)) set(e);
+        });
         deck.Play();
         await moving;
 
@@ -115,7 +128,7 @@ public sealed class AudioTests : IDisposable
         await sim.LoadAsync(Path.Combine(_dir, "absent.wav"));
         sim.Seek(TimeSpan.FromSeconds(29.6));
         var positions = new List<TimeSpan>();
-        sim.PositionChanged += (_, e) => positions.Add(e.Position);
+        sim.PositionChanged += (_, e) => { if (ReadsFromAnotherThread(() => _ = sim.Level)) positions.Add(e.Position); };
         var ended = Wait<bool>(set => sim.PlaybackEnded += (_, _) => set(true));
         sim.Play();
         await ended;
@@ -143,6 +156,11 @@ public sealed class AudioTests : IDisposable
         Assert.False(_bus.IsSourceCue(MixerSources.DeckA));
         Assert.InRange((await CaptureAsync(_bus)).Max(), 1500, 1700);
         Assert.False(_bus.IsSourceCue(MixerSources.DeckB));
+
+        // The monitor volume, set after it, leaves the master volume in force.
+        _bus.SetMasterVolume(0.5f);
+        _bus.SetMonitorVolume(1f);
+        Assert.InRange((await CaptureAsync(_bus)).Max(), 750, 850);
 
         _bus.SetSourceVolume(MixerSources.DeckA, 0f);
         Assert.All(await CaptureAsync(_bus), s => Assert.Equal(0, s));
@@ -176,19 +194,73 @@ public sealed class AudioTests : IDisposable
             Assert.All(await CaptureAsync(_bus), s => Assert.Equal(0, s));
             DspBridge.SetGate(-40, 1, 50, true);
 
+            // Each stereo side is filtered on its own: the silent right stays silent, and the left
+            // at the mid band's upper octave edge gets half the band's 12 dB.
+            await deck.LoadAsync(Tone(Path.Combine(_dir, "left.wav"), 10, 0.02f, 0f, 1414));
+            deck.Play();
+            DspBridge.SetEq(1, 12);
+            DspBridge.SetBassBoost(12, false);
+            var boosted = await CaptureAsync(_bus);
+            Assert.InRange(boosted.Where((_, i) => i % 2 == 0).Max(), 1200, 1400);
+            Assert.All(boosted.Where((_, i) => i % 2 == 1), s => Assert.Equal(0, s));
+            DspBridge.SetEq(1, 0);
+            DspBridge.SetBassBoost(0, true);
+
             DspBridge.SetCompressor(-20, 4, 5, 100, true);
             DspBridge.SetLimiter(-12, 50, false);
             await deck.LoadAsync(Tone(Path.Combine(_dir, "loud.wav"), 10, 0.95f, 0.95f));
             deck.Play();
             var limited = await CaptureAsync(_bus);
             Assert.InRange(limited.Max(s => Math.Abs((int)s)), 8000, 32768 * Math.Pow(10, -11 / 20.0) + 2);
+
+            // Detached, the chain no longer runs on the mixer: nothing reaches the meters.
+            DspBridge.Processor.Detach();
+            DspBridge.GetMeters();
+            await Task.Delay(300);
+            Assert.Equal(-120, DspBridge.GetMeters().Lufs);
         }
         finally
         {
+            DspBridge.SetEq(1, 0);
+            DspBridge.SetBassBoost(0, true);
             DspBridge.SetStereoWidth(100, true);
             DspBridge.SetGate(-40, 1, 50, true);
             DspBridge.SetCompressor(-20, 4, 5, 100, false);
             DspBridge.SetLimiter(-2, 50, false);
+        }
+    }
+
+    [Fact]
+    public async Task Decks_RefusedByTheMixer_PlayAsDirectSources_MixedAndResumedWherePaused()
+    {
+        // Loaded before the bus starts, the deck opens a stream that plays on its own, which the
+        // mixer refuses, so it plays as a direct source, beside a second one added by hand.
+        using var deck = new AudioEngineFactory(_bus).Create(MixerSources.DeckA);
+        await deck.LoadAsync(Tone(Path.Combine(_dir, "left.wav"), 10, 0.05f, 0f));
+        deck.Play();
+        await Task.Delay(300);
+        deck.Pause();
+        deck.Seek(TimeSpan.FromSeconds(5));
+        deck.Play();
+        Assert.InRange(deck.Position.TotalSeconds, 5, 5.2);
+
+        var line = Bass.CreateStream(Tone(Path.Combine(_dir, "right.wav"), 10, 0f, 0.05f), 0, 0, BassFlags.Default);
+        Bass.ChannelPlay(line);
+        _bus.AddDirectSource("Line", line);
+        try
+        {
+            var mix = await CaptureAsync(_bus);
+            var frames = mix.Length / 2;
+            Assert.InRange(Enumerable.Range(0, frames).Count(f => mix[2 * f] != 0 && mix[2 * f + 1] != 0), frames * 0.9, frames);
+
+            _bus.RemoveDirectSource("Line");
+            var alone = await CaptureAsync(_bus);
+            Assert.Contains(alone, s => s != 0);
+            Assert.All(alone.Where((_, i) => i % 2 == 1), s => Assert.Equal(0, s));
+        }
+        finally
+        {
+            Bass.StreamFree(line);
         }
     }
 
