@@ -249,8 +249,8 @@ public sealed class SettingsService : ISettingsService
         try
         {
             // Creates the parent folder on first save so WriteAllText does not fail with a
-            // missing-directory error.
-            Directory.CreateDirectory(Path.GetDirectoryName(_configFile)!);
+            // missing-directory error; a bare file name's folder is the current one.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_configFile))!);
             // Starts from a copy of the free-form entries, then the initializer sets each property
             // key. Properties therefore win over SetValue entries with the same name, and _values
             // itself is not changed.

@@ -37,6 +37,20 @@ public sealed class CoreTests : IDisposable
         Assert.Equal(8010, loaded.GetValue("DefaultStreamPort", 0));
         Assert.Equal("none", loaded.GetValue("Missing", "none"));
         Assert.Equal(-1, loaded.GetValue("DefaultStreamServer", -1));
+
+        // A bare file name is saved in the current folder.
+        var bare = $"velrano-{Guid.NewGuid():N}.json";
+        try
+        {
+            new SettingsService(bare) { Theme = "Light" }.Save();
+            var reloaded = new SettingsService(bare);
+            reloaded.Load();
+            Assert.Equal("Light", reloaded.Theme);
+        }
+        finally
+        {
+            File.Delete(bare);
+        }
     }
 
     [Fact]

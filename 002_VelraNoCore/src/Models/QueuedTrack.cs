@@ -11,9 +11,9 @@ public sealed record QueuedTrack(
     string Artist = "",
     TimeSpan Duration = default)
 {
-    /// <summary>A display string for track duration (e.g., "3:42").</summary>
+    /// <summary>A display string for track duration (e.g., "3:42", or "1:05:00" from an hour on).</summary>
     public string DurationText => Duration.TotalSeconds > 0
-        ? Duration.ToString(@"m\:ss")
+        ? Duration.ToString(Duration.TotalHours >= 1 ? @"h\:mm\:ss" : @"m\:ss")
         : "--:--";
 
     /// <summary>Creates a QueuedTrack from a local file path.</summary>
