@@ -27,6 +27,8 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
     public async Task StartAsync(Stream encodedAudio, Station station, CancellationToken cancellationToken = default)
     {
         var conn = station.Connection ?? throw new InvalidOperationException("Station has no stream connection details.");
+        // The previous session's source is released, with its registration on the caller's token.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
 
         // A DJ port above zero takes precedence over the station port, and it also selects the DJ
@@ -140,6 +142,7 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
             SetStatus(new StreamingStatus(StreamerState.Connected, conn.Bitrate, conn.Codec, TimeSpan.Zero, 0, null, null));
 
             var pumpToken = _cts.Token;
+            var pumpClient = _client;
             // The pump runs in the background and StartAsync returns as soon as the handshake
             // succeeds. From here on the pump's own handlers report errors and close the client,
             // not the catch blocks below.
@@ -162,7 +165,10 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
                 }
                 finally
                 {
-                    Cleanup();
+                    // Only the pump's own connection is closed: after a restart, _client holds a
+                    // newer one.
+                    try { pumpClient.Close(); } catch { }
+                    Interlocked.CompareExchange(ref _client, null, pumpClient);
                 }
             }, pumpToken);
 
@@ -442,8 +448,8 @@ public sealed class IcecastStreamer(ILogger<IcecastStreamer>? logger = null) : I
 
     private void Cleanup()
     {
-        // Close can run more than once, from the pump's finally block and from Dispose, and
-        // exceptions from it are ignored.
+        // Close can run more than once, from a failed handshake, the pump's finally block and
+        // Dispose, and exceptions from it are ignored.
         try { _client?.Close(); } catch { }
         _client = null;
     }

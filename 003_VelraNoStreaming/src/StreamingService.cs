@@ -146,7 +146,8 @@ public sealed class StreamingService : IDisposable
         // before start is a no-op.
         if (_station?.Connection is null || _reconnectCts is null) return;
         // Linking the caller's token with the reconnect token means either StopAsync or outside
-        // cancellation ends the running pipeline.
+        // cancellation ends the running pipeline. The previous attempt's source is released.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(_externalToken, _reconnectCts.Token);
         var ct = _cts.Token;
 

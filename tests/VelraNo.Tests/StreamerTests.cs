@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -40,6 +41,16 @@ public sealed class StreamerTests : IDisposable
     }
 
     internal static Task WriteAsync(Stream s, string text) => s.WriteAsync(Encoding.ASCII.GetBytes(text)).AsTask();
+
+    /// <summary>Encoded audio whose pending read ends only when the test lets it, whatever the token.</summary>
+    private sealed class HeldAudio(Task end) : MemoryStream
+    {
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+        {
+            await end;
+            return 0;
+        }
+    }
 
     private static Task<StreamingStatus> WaitFor(IcecastStreamer streamer, Func<StreamingStatus, bool> match)
     {
@@ -114,6 +125,44 @@ public sealed class StreamerTests : IDisposable
 
         Assert.Equal(StreamerState.Error, streamer.Status.State);
         Assert.Contains("HTTP 401: \"HTTP/1.0 401 Unauthorized\"", streamer.Status.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task Icecast_StopThenRestart_TheOldPumpLeavesTheNewConnection()
+    {
+        var server = Task.Run(async () =>
+        {
+            using var first = await _server.AcceptTcpClientAsync();
+            await ReadHeadAsync(first.GetStream());
+            await WriteAsync(first.GetStream(), "HTTP/1.0 200 OK\r\n\r\n");
+            using var second = await _server.AcceptTcpClientAsync();
+            var net = second.GetStream();
+            await ReadHeadAsync(net);
+            await WriteAsync(net, "HTTP/1.0 200 OK\r\n\r\n");
+            var body = new MemoryStream();
+            await net.CopyToAsync(body);
+            return body.Length;
+        });
+        using var streamer = new IcecastStreamer();
+        var oldEnd = new TaskCompletionSource();
+        using var newEncoder = new AnonymousPipeServerStream(PipeDirection.Out);
+        using var newAudio = new AnonymousPipeClientStream(PipeDirection.In, newEncoder.ClientSafePipeHandle);
+
+        await streamer.StartAsync(new HeldAudio(oldEnd.Task), Station(Port));
+        await Task.Delay(200);
+        await streamer.StopAsync();
+        await streamer.StartAsync(newAudio, Station(Port));
+        Assert.Equal(StreamerState.Connected, streamer.Status.State);
+        // The old pump ends after the restart.
+        oldEnd.SetResult();
+        await Task.Delay(200);
+        var done = WaitFor(streamer, s => s.State != StreamerState.Connected);
+        newEncoder.Write(new byte[1000]);
+        newEncoder.Dispose();
+
+        var status = await done;
+        Assert.Equal((StreamerState.Disconnected, 1000L), (status.State, status.BytesSent));
+        Assert.Equal(1000, await server);
     }
 
     [Fact]
