@@ -134,21 +134,21 @@ public interface ISettingsService
     // -------------------------------------------------------------------
     // Playlists and Automation
     // -------------------------------------------------------------------
-    int CrossfadeDurationSec { get; set; }
     /// <summary>
     /// Crossfade length in whole seconds; zero gives no overlap between tracks.
     /// </summary>
+    int CrossfadeDurationSec { get; set; }
     bool IntroOutroDetection { get; set; }
     string DefaultRotationMode { get; set; }
 
     // -------------------------------------------------------------------
     // Library & Media
     // -------------------------------------------------------------------
-    string LibraryScanPaths { get; set; }
     /// <summary>
     /// Scan paths are held in one string, so several folders need a separator agreed between writer
     /// and reader.
     /// </summary>
+    string LibraryScanPaths { get; set; }
     string LibraryFileTypeFilter { get; set; }
     bool WatchFolders { get; set; }
     /// <summary>

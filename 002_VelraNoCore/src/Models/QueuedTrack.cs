@@ -2,7 +2,7 @@ namespace VelraNo.Core.Models;
 
 /// <summary>
 /// Represents a track that has been queued for playback.
-/// A lightweight playback unit derived from a local file or a source video item.
+/// A lightweight playback unit derived from a local file or a playlist item.
 /// </summary>
 public sealed record QueuedTrack(
     string Id,
