@@ -555,9 +555,9 @@ public sealed class SettingsService : ISettingsService
                 LogAutoCleanupDays = JsonSerializer.Deserialize<int>(cleanupElement.GetRawText());
             }
 
-            if (_values.TryGetValue("EnableExperimentalFeatures", out var expRaw) && expRaw is JsonElement expElement)
+            if (_values.TryGetValue("EnableExperimentalFeatures", out var experimentalRaw) && experimentalRaw is JsonElement experimentalElement)
             {
-                EnableExperimentalFeatures = JsonSerializer.Deserialize<bool>(expElement.GetRawText());
+                EnableExperimentalFeatures = JsonSerializer.Deserialize<bool>(experimentalElement.GetRawText());
             }
 
             if (_values.TryGetValue("ShowDebugInfo", out var debugRaw) && debugRaw is JsonElement debugElement)
@@ -706,95 +706,95 @@ public sealed class SettingsService : ISettingsService
                 HotkeyMute = hkMuteElement.GetString() ?? "Ctrl+M";
             }
 
-            if (_values.TryGetValue("HotkeyFadeAToB", out var hkFabRaw) && hkFabRaw is JsonElement { ValueKind: JsonValueKind.String } hkFabElement)
+            if (_values.TryGetValue("HotkeyFadeAToB", out var hkFadeAToBRaw) && hkFadeAToBRaw is JsonElement { ValueKind: JsonValueKind.String } hkFadeAToBElement)
             {
-                HotkeyFadeAToB = hkFabElement.GetString() ?? "F5";
+                HotkeyFadeAToB = hkFadeAToBElement.GetString() ?? "F5";
             }
 
-            if (_values.TryGetValue("HotkeyFadeBToA", out var hkFbaRaw) && hkFbaRaw is JsonElement { ValueKind: JsonValueKind.String } hkFbaElement)
+            if (_values.TryGetValue("HotkeyFadeBToA", out var hkFadeBToARaw) && hkFadeBToARaw is JsonElement { ValueKind: JsonValueKind.String } hkFadeBToAElement)
             {
-                HotkeyFadeBToA = hkFbaElement.GetString() ?? "F6";
+                HotkeyFadeBToA = hkFadeBToAElement.GetString() ?? "F6";
             }
 
-            if (_values.TryGetValue("NotifyStreamDrop", out var nsdRaw) && nsdRaw is JsonElement nsdElement)
+            if (_values.TryGetValue("NotifyStreamDrop", out var streamDropRaw) && streamDropRaw is JsonElement streamDropElement)
             {
-                NotifyStreamDrop = JsonSerializer.Deserialize<bool>(nsdElement.GetRawText());
+                NotifyStreamDrop = JsonSerializer.Deserialize<bool>(streamDropElement.GetRawText());
             }
 
-            if (_values.TryGetValue("NotifyEncoderError", out var neeRaw) && neeRaw is JsonElement neeElement)
+            if (_values.TryGetValue("NotifyEncoderError", out var encoderErrorRaw) && encoderErrorRaw is JsonElement encoderErrorElement)
             {
-                NotifyEncoderError = JsonSerializer.Deserialize<bool>(neeElement.GetRawText());
+                NotifyEncoderError = JsonSerializer.Deserialize<bool>(encoderErrorElement.GetRawText());
             }
 
-            if (_values.TryGetValue("NotifyRequestReceived", out var nrrRaw) && nrrRaw is JsonElement nrrElement)
+            if (_values.TryGetValue("NotifyRequestReceived", out var requestReceivedRaw) && requestReceivedRaw is JsonElement requestReceivedElement)
             {
-                NotifyRequestReceived = JsonSerializer.Deserialize<bool>(nrrElement.GetRawText());
+                NotifyRequestReceived = JsonSerializer.Deserialize<bool>(requestReceivedElement.GetRawText());
             }
 
-            if (_values.TryGetValue("NotifyRecordingStarted", out var nrsRaw) && nrsRaw is JsonElement nrsElement)
+            if (_values.TryGetValue("NotifyRecordingStarted", out var recordingStartedRaw) && recordingStartedRaw is JsonElement recordingStartedElement)
             {
-                NotifyRecordingStarted = JsonSerializer.Deserialize<bool>(nrsElement.GetRawText());
+                NotifyRecordingStarted = JsonSerializer.Deserialize<bool>(recordingStartedElement.GetRawText());
             }
 
-            if (_values.TryGetValue("NotifyRecordingStopped", out var nrsRaw2) && nrsRaw2 is JsonElement nrsElement2)
+            if (_values.TryGetValue("NotifyRecordingStopped", out var recordingStoppedRaw) && recordingStoppedRaw is JsonElement recordingStoppedElement)
             {
-                NotifyRecordingStopped = JsonSerializer.Deserialize<bool>(nrsElement2.GetRawText());
+                NotifyRecordingStopped = JsonSerializer.Deserialize<bool>(recordingStoppedElement.GetRawText());
             }
 
-            if (_values.TryGetValue("SchedulerDefaultRetryCount", out var sdrRaw) && sdrRaw is JsonElement sdrElement)
+            if (_values.TryGetValue("SchedulerDefaultRetryCount", out var schedulerRetryRaw) && schedulerRetryRaw is JsonElement schedulerRetryElement)
             {
-                SchedulerDefaultRetryCount = JsonSerializer.Deserialize<int>(sdrElement.GetRawText());
+                SchedulerDefaultRetryCount = JsonSerializer.Deserialize<int>(schedulerRetryElement.GetRawText());
             }
 
-            if (_values.TryGetValue("SchedulerVerboseLogging", out var svlRaw) && svlRaw is JsonElement svlElement)
+            if (_values.TryGetValue("SchedulerVerboseLogging", out var schedulerVerboseRaw) && schedulerVerboseRaw is JsonElement schedulerVerboseElement)
             {
-                SchedulerVerboseLogging = JsonSerializer.Deserialize<bool>(svlElement.GetRawText());
+                SchedulerVerboseLogging = JsonSerializer.Deserialize<bool>(schedulerVerboseElement.GetRawText());
             }
 
-            if (_values.TryGetValue("RecordingDefaultFormat", out var rdfRaw) && rdfRaw is JsonElement { ValueKind: JsonValueKind.String } rdfElement)
+            if (_values.TryGetValue("RecordingDefaultFormat", out var recordingFormatRaw) && recordingFormatRaw is JsonElement { ValueKind: JsonValueKind.String } recordingFormatElement)
             {
-                RecordingDefaultFormat = rdfElement.GetString() ?? "WAV";
+                RecordingDefaultFormat = recordingFormatElement.GetString() ?? "WAV";
             }
 
-            if (_values.TryGetValue("RecordingAutoSplit", out var rasRaw) && rasRaw is JsonElement rasElement)
+            if (_values.TryGetValue("RecordingAutoSplit", out var autoSplitRaw) && autoSplitRaw is JsonElement autoSplitElement)
             {
-                RecordingAutoSplit = JsonSerializer.Deserialize<bool>(rasElement.GetRawText());
+                RecordingAutoSplit = JsonSerializer.Deserialize<bool>(autoSplitElement.GetRawText());
             }
 
-            if (_values.TryGetValue("RecordingSplitIntervalMin", out var rsimRaw) && rsimRaw is JsonElement rsimElement)
+            if (_values.TryGetValue("RecordingSplitIntervalMin", out var splitIntervalRaw) && splitIntervalRaw is JsonElement splitIntervalElement)
             {
-                RecordingSplitIntervalMin = JsonSerializer.Deserialize<int>(rsimElement.GetRawText());
+                RecordingSplitIntervalMin = JsonSerializer.Deserialize<int>(splitIntervalElement.GetRawText());
             }
 
-            if (_values.TryGetValue("EnableLocalPin", out var elpRaw) && elpRaw is JsonElement elpElement)
+            if (_values.TryGetValue("EnableLocalPin", out var localPinEnabledRaw) && localPinEnabledRaw is JsonElement localPinEnabledElement)
             {
-                EnableLocalPin = JsonSerializer.Deserialize<bool>(elpElement.GetRawText());
+                EnableLocalPin = JsonSerializer.Deserialize<bool>(localPinEnabledElement.GetRawText());
             }
 
             // Read and written as plain text in the settings file, like the token above.
-            if (_values.TryGetValue("LocalPin", out var lpRaw) && lpRaw is JsonElement { ValueKind: JsonValueKind.String } lpElement)
+            if (_values.TryGetValue("LocalPin", out var localPinRaw) && localPinRaw is JsonElement { ValueKind: JsonValueKind.String } localPinElement)
             {
-                LocalPin = lpElement.GetString() ?? "";
+                LocalPin = localPinElement.GetString() ?? "";
             }
 
-            if (_values.TryGetValue("SessionTimeoutMinutes", out var stmRaw) && stmRaw is JsonElement stmElement)
+            if (_values.TryGetValue("SessionTimeoutMinutes", out var sessionTimeoutRaw) && sessionTimeoutRaw is JsonElement sessionTimeoutElement)
             {
-                SessionTimeoutMinutes = JsonSerializer.Deserialize<int>(stmElement.GetRawText());
+                SessionTimeoutMinutes = JsonSerializer.Deserialize<int>(sessionTimeoutElement.GetRawText());
             }
 
-            if (_values.TryGetValue("AutoCheckUpdates", out var acuRaw) && acuRaw is JsonElement acuElement)
+            if (_values.TryGetValue("AutoCheckUpdates", out var autoCheckUpdatesRaw) && autoCheckUpdatesRaw is JsonElement autoCheckUpdatesElement)
             {
-                AutoCheckUpdates = JsonSerializer.Deserialize<bool>(acuElement.GetRawText());
+                AutoCheckUpdates = JsonSerializer.Deserialize<bool>(autoCheckUpdatesElement.GetRawText());
             }
 
-            if (_values.TryGetValue("UpdateChannel", out var ucRaw) && ucRaw is JsonElement { ValueKind: JsonValueKind.String } ucElement)
+            if (_values.TryGetValue("UpdateChannel", out var updateChannelRaw) && updateChannelRaw is JsonElement { ValueKind: JsonValueKind.String } updateChannelElement)
             {
-                UpdateChannel = ucElement.GetString() ?? "Stable";
+                UpdateChannel = updateChannelElement.GetString() ?? "Stable";
             }
 
-            if (_values.TryGetValue("ChatEmbedUrl", out var cuRaw) && cuRaw is JsonElement { ValueKind: JsonValueKind.String } cuElement)
+            if (_values.TryGetValue("ChatEmbedUrl", out var chatEmbedRaw) && chatEmbedRaw is JsonElement { ValueKind: JsonValueKind.String } chatEmbedElement)
             {
-                ChatEmbedUrl = cuElement.GetString() ?? "";
+                ChatEmbedUrl = chatEmbedElement.GetString() ?? "";
             }
         }
         catch
