@@ -96,8 +96,7 @@ public sealed class BassMixerBus : IMixerBus
             Log($"mixer=0x{_mixer:X8} err={Bass.LastError}");
             if (_mixer != 0)
             {
-                var localMgr = Bass.ChannelIsActive(_mixer);
-                Log($"mixer initial active={localMgr}");
+                Log($"mixer initial active={Bass.ChannelIsActive(_mixer)}");
             }
             if (_mixer == 0)
             {
@@ -165,8 +164,7 @@ public sealed class BassMixerBus : IMixerBus
             // kHz stereo mix.
             var ok = BassMix.MixerAddChannel(_mixer, channelHandle, MixerChanResample | MixerChanDownMix);
             var err = Bass.LastError;
-            var info = new ChannelInfo();
-            Bass.ChannelGetInfo(channelHandle, out info);
+            Bass.ChannelGetInfo(channelHandle, out var info);
             Log($"AddSource({sourceName}, 0x{channelHandle:X8}) ok={ok} err={err} chans={info.Channels} freq={info.Frequency} flags=0x{(int)info.Flags:X8}");
             if (!ok)
                 return false;

@@ -1,5 +1,3 @@
-using VelraNo.Audio;
-
 namespace VelraNo.Audio;
 
 /// <summary>Convenient static façade for DSP from Runtime/UI.</summary>

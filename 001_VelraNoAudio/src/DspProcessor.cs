@@ -299,7 +299,7 @@ public sealed class DspProcessor : IDisposable
         double cThresh, cRatio, cAtkMs, cRelMs;
         double lThresh, lRelMs;
         double agcTgt, agcMax;
-        double sw;
+        double stereoWidth;
 
         lock (_lock)
         {
@@ -326,7 +326,7 @@ public sealed class DspProcessor : IDisposable
             agcTgt = _agcTarget;
             agcMax = _agcMaxGain;
 
-            sw = _stereoWidth;
+            stereoWidth = _stereoWidth;
         }
 
         // 1) EQ (filters mutate internal state — process in forward order)
@@ -401,8 +401,8 @@ public sealed class DspProcessor : IDisposable
                     var overDb = Db(_limiterEnv) - Db(limLin);
                     // Reduction is capped at 20 dB; anything further over passes with that cap,
                     // and the final clamp catches what remains.
-                    var ratio = DbToLinear(-Math.Min(20.0, overDb));
-                    data[i] *= (float)ratio;
+                    var gain = DbToLinear(-Math.Min(20.0, overDb));
+                    data[i] *= (float)gain;
                 }
             }
         }
@@ -413,14 +413,14 @@ public sealed class DspProcessor : IDisposable
             var target = DbToLinear(agcTgt);
             var maxGain = DbToLinear(agcMax);
             // compute block RMS
-            double blockRms = 0;
+            double sumSquares = 0;
             // Reads pairs, which assumes an even sample count; an odd count would read one past
             // the end.
-            for (var i = 0; i < samples; i += 2) { blockRms += data[i] * data[i] + data[i + 1] * data[i + 1]; }
-            var n = samples > 0 ? Math.Sqrt(blockRms / (samples / 2)) : 0;
-            if (n > 1e-6)
+            for (var i = 0; i < samples; i += 2) { sumSquares += data[i] * data[i] + data[i + 1] * data[i + 1]; }
+            var blockRms = samples > 0 ? Math.Sqrt(sumSquares / (samples / 2)) : 0;
+            if (blockRms > 1e-6)
             {
-                var desired = target / n;
+                var desired = target / blockRms;
                 // Clamped both ways, so with 12 dB max the gain stays between about 0.25 and 3.98.
                 desired = Math.Clamp(desired, 1.0 / maxGain, maxGain);
                 // smooth the gain
@@ -435,7 +435,7 @@ public sealed class DspProcessor : IDisposable
         {
             var frames = samples / 2;
             // Width 1.0 returns the input, 0 collapses to mono, 2.0 doubles the side signal.
-            var widthAmt = Math.Clamp(sw, 0.0, 200.0) / 100.0;
+            var widthAmt = Math.Clamp(stereoWidth, 0.0, 200.0) / 100.0;
             for (var f = 0; f < frames; f++)
             {
                 var li = f * 2;

@@ -155,10 +155,9 @@ public sealed class SimulatedAudioEngine : IAudioEngine, IDisposable
             }
 
             // Simulated level: slight fluctuation based on playback.
-            var level = ended
+            _level = ended
                 ? 0
                 : 0.3 + Random.Shared.NextDouble() * 0.5;
-            _level = level;
         }
 
         RaisePosition();
