@@ -253,15 +253,12 @@ public sealed class StreamingService : IDisposable
     {
         if (_station?.Connection is null) return;
 
-        bool wasIdle;
         lock (_reconLock)
         {
             // Only one reconnect loop runs at a time; further drops while it runs are ignored.
             if (_reconnecting) return;
             _reconnecting = true;
-            wasIdle = true;
         }
-        if (!wasIdle) return;
 
         var conn = _station.Connection;
         try
