@@ -295,9 +295,7 @@ public sealed class BassMixerBus : IMixerBus
         if (sourceName == null) return;
         lock (_lock)
         {
-            // Mixed channels take priority over a direct source with the same name.
-            var ch = _channels.TryGetValue(sourceName, out var mixedCh) ? mixedCh
-                   : _directSources.TryGetValue(sourceName, out var directCh) ? directCh : 0;
+            var ch = ChannelOf(sourceName);
             if (ch == 0) return;
             if (cue)
             {
@@ -317,6 +315,13 @@ public sealed class BassMixerBus : IMixerBus
             }
         }
     }
+
+    /// <summary>
+    /// Mixed channels take priority over a direct source with the same name; 0 when neither holds
+    /// it.
+    /// </summary>
+    private int ChannelOf(string sourceName) =>
+        _channels.TryGetValue(sourceName, out var mixedCh) ? mixedCh : _directSources.GetValueOrDefault(sourceName);
 
     public bool IsSourceCue(string sourceName)
     {
@@ -492,10 +497,7 @@ public sealed class BassMixerBus : IMixerBus
             DspBridge.Processor.Detach();
             // The cue and direct-source taps come off the channels, which outlive the bus.
             foreach (var (name, dsp) in _cueDsp)
-            {
-                var ch = _channels.TryGetValue(name, out var mixedCh) ? mixedCh : _directSources.GetValueOrDefault(name);
-                try { Bass.ChannelRemoveDSP(ch, dsp); } catch { }
-            }
+                try { Bass.ChannelRemoveDSP(ChannelOf(name), dsp); } catch { }
             foreach (var (name, dsp) in _directDsp)
                 try { Bass.ChannelRemoveDSP(_directSources[name], dsp); } catch { }
             foreach (var ch in _channels.Values)
