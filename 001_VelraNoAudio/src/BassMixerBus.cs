@@ -197,8 +197,9 @@ public sealed class BassMixerBus : IMixerBus
         {
             _directSources[sourceName] = channelHandle;
             // Direct sources are tapped with a DSP whose data the capture loop mixes and forwards
-            // ahead of the mixer output.
-            _directDsp[sourceName] = Bass.ChannelSetDSP(channelHandle, DspCapture);
+            // ahead of the mixer output. Its priority is below the default so it runs after a cue
+            // tap set later, and a cued source stays out of the mix.
+            _directDsp[sourceName] = Bass.ChannelSetDSP(channelHandle, DspCapture, IntPtr.Zero, -1);
         }
     }
 

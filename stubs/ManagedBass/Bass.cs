@@ -149,8 +149,9 @@ public static class Bass
     public static int ChannelGetData(int handle, byte[] buffer, int length) =>
         Get(handle) is { } ch ? Ok(ch.Read(buffer, Math.Min(length, buffer.Length))) : -1;
 
-    public static int ChannelSetDSP(int handle, DSPProcedure procedure, IntPtr user = default) =>
-        Get(handle) is { } ch ? Ok(ch.AddDsp(procedure, user)) : 0;
+    /// <summary>A channel's DSPs run by priority, highest first; equal ones in the order set.</summary>
+    public static int ChannelSetDSP(int handle, DSPProcedure procedure, IntPtr user = default, int priority = 0) =>
+        Get(handle) is { } ch ? Ok(ch.AddDsp(procedure, user, priority)) : 0;
 
     public static bool ChannelRemoveDSP(int handle, int dsp) =>
         Get(handle) is { } ch && (ch.RemoveDsp(dsp) ? Ok() : Fail(Errors.Handle));

@@ -9,7 +9,7 @@ namespace ManagedBass;
 
 internal abstract class Channel
 {
-    private readonly record struct Dsp(int Handle, DSPProcedure Procedure, IntPtr User);
+    private readonly record struct Dsp(int Handle, DSPProcedure Procedure, IntPtr User, int Priority);
 
     private static int _nextDsp;
     private Dsp[] _dsps = [];
@@ -85,10 +85,11 @@ internal abstract class Channel
         return got;
     }
 
-    public int AddDsp(DSPProcedure procedure, IntPtr user)
+    public int AddDsp(DSPProcedure procedure, IntPtr user, int priority)
     {
-        var dsp = new Dsp(Interlocked.Increment(ref _nextDsp), procedure, user);
-        lock (_dspSync) _dsps = [.. _dsps, dsp];
+        var dsp = new Dsp(Interlocked.Increment(ref _nextDsp), procedure, user, priority);
+        // OrderByDescending is stable, so DSPs of equal priority keep the order they were set in.
+        lock (_dspSync) _dsps = [.. _dsps.Append(dsp).OrderByDescending(d => d.Priority)];
         return dsp.Handle;
     }
 

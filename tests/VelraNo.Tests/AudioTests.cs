@@ -253,6 +253,12 @@ public sealed class AudioTests : IDisposable
             var frames = mix.Length / 2;
             Assert.InRange(Enumerable.Range(0, frames).Count(f => mix[2 * f] != 0 && mix[2 * f + 1] != 0), frames * 0.9, frames);
 
+            // On cue, the line is heard only in the cue output; uncued, it is back in the mix.
+            _bus.SetSourceCue("Line", true);
+            Assert.All((await CaptureAsync(_bus)).Where((_, i) => i % 2 == 1), s => Assert.Equal(0, s));
+            _bus.SetSourceCue("Line", false);
+            Assert.Contains((await CaptureAsync(_bus)).Where((_, i) => i % 2 == 1), s => s != 0);
+
             _bus.RemoveDirectSource("Line");
             var alone = await CaptureAsync(_bus);
             Assert.Contains(alone, s => s != 0);
